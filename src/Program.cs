@@ -5,6 +5,7 @@ using System.Text;
 using System.Collections;
 using Microsoft.Office.Interop.Excel;
 using System.Reflection;
+using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace GetRuleResult
 {
