@@ -67,6 +67,7 @@ namespace GetRuleResult
                 for (int Testrow = 2; Testrow <= Testtotalrows; Testrow++)
                 {
                     object findstr = null;
+                    find = false;
 
                     string testcasename, ruletype, pageinstance, rowIndex, posttype;
                     testcasename = ruletype = pageinstance = rowIndex = posttype = "";
@@ -202,7 +203,7 @@ namespace GetRuleResult
                                 des = (String)tmp.Value2;
                                 // When a specific instance is wanted, only descriptions starting
                                 // with a page prefix are considered here. If this match has none,
-                                // find stays as it was and no further matches are searched.
+                                // the following matches are searched.
                                 if (des.StartsWith("[PageInstance"))
                                 {
                                     // For example, "[PageInstance:2][Row:5]msg" splits on ']' to
@@ -262,6 +263,8 @@ namespace GetRuleResult
                                     else
                                         find = true;
                                 }
+                                else
+                                    find = true;
                             }
 
                             nextfoundcell = null;
@@ -271,7 +274,7 @@ namespace GetRuleResult
                                 nextfoundcell = wsReference.UsedRange.FindNext(foundcell);
 
                             // The loop ends when a match fits (find set false), when Find returns
-                            // nothing, or when a row repeats.
+                            // nothing, or when a row repeats (find stays set: no match fitted).
                             while (find && nextfoundcell != null)
                             {
                                 string nextfoundRow = nextfoundcell.get_Address(Nothing, Nothing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Nothing, Nothing).Substring(1).Split('$')[1];
@@ -296,6 +299,7 @@ namespace GetRuleResult
                                             string rowValue = rowstr.Split('#')[1].Substring(0, rowstr.Split('#')[1].IndexOf(']'));
                                             if (rowValue.Equals(rowIndex))
                                             {
+                                                find = false;
                                                 wsTestData.get_Range("H" + Testrow).Value2 = text;
                                                 WriteLog(LogFile, findstr + " validation  result is:" + text);
                                                 if (posttype != "") //p1 rule
@@ -401,7 +405,7 @@ namespace GetRuleResult
                                     nextfoundcell = wsReference.UsedRange.FindNext(nextfoundcell);
                                 }
                                 else
-                                    find = false;
+                                    break;
                             }
 
                         }
@@ -469,9 +473,9 @@ namespace GetRuleResult
                 StreamWriter SW = new StreamWriter(FS, System.Text.Encoding.GetEncoding("UTF-8"));
                 // Any I/O error is swallowed, so logging never stops the run.
                 DateTime dt = DateTime.Now; //当前时间
-                // "{0:s}" gives a sortable local time such as 2000-01-31T09:05:00. The offset text
-                // is a fixed "+0800", not computed from the machine's zone.
-                SW.WriteLine(string.Format("{0:s}", dt) + "+0800\t" + logTxt);
+                // "{0:s}" gives a sortable local time such as 2000-01-31T09:05:00, followed by the
+                // machine's offset such as +0800.
+                SW.WriteLine(string.Format("{0:s}", dt) + dt.ToString("zzz").Replace(":", "") + "\t" + logTxt);
                 SW.Flush();
                 SW.Close();
                 FS.Close();

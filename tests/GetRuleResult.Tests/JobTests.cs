@@ -115,6 +115,32 @@ namespace GetRuleResult.Tests
             Assert.Contains("Verify row:2", log);
             Assert.Contains("ValidationR1 validation  result is:Pass", log);
             Assert.Contains("---------------End----------------", log);
+            Assert.Contains(DateTimeOffset.Now.ToString("zzz").Replace(":", "") + "\t", log);
+        }
+
+        [Fact]
+        public void Search_MarksNoFitNotFoundAndTakesTheFirstFit()
+        {
+            IXLWorksheet data = Run(new object[][]
+                {
+                    new object[] { "No", "Rule", "", "", "Result", "", "Description" },
+                    new object[] { 1, "ValidationR1", "", "", "Pass", "", "[Row:1]a" },
+                    new object[] { 2, "ValidationR1", "", "", "Pass", "", "[Row:2]b" },
+                    new object[] { 3, "ValidationR2", "", "", "Pass", "", "[Row:1]x" },
+                    new object[] { 4, "ValidationR2", "", "", "Pass", "", "[PageInstance:1][Row:2]y" },
+                    new object[] { 5, "ValidationR2", "", "", "Fail", "", "[PageInstance:2][Row:2]z" },
+                    new object[] { 6, "ValidationR3", "", "", "Fail", "", "plain" },
+                    new object[] { 7, "ValidationR3", "", "", "Pass", "", "[PageInstance:2]ok" },
+                }, "Y",
+                new object[] { "no fit", "Y", "Val", "R1", "", 3 },
+                new object[] { "not selected", "N", "Val", "R1" },
+                new object[] { "first fits", "Y", "Val", "R1", "", 1, "Pass" },
+                new object[] { "first fit wins", "Y", "Val", "R2", "", 2, "Pass" },
+                new object[] { "instance past plain", "Y", "Val", "R3", 2, "", "Pass" });
+
+            Assert.Equal(new[] { "Not Found", "", "Pass", "Pass", "Pass" }, Enumerable.Range(2, 5).Select(r => data.Cell("H" + r).GetString()));
+            Assert.Equal(new[] { "", "", "Pass", "Pass", "Pass" }, Enumerable.Range(2, 5).Select(r => data.Cell("M" + r).GetString()));
+            Assert.Equal("Pass", LastSummary());
         }
     }
 }
