@@ -12,8 +12,8 @@ namespace GetRuleResult
     class Program
     {
         /// <summary>
-        /// Overall outcome of the run. It starts true and only setCompareRst sets it to false, so a
-        /// single failed comparison makes the run "Fail".
+        /// Overall outcome of the run. It starts true, and setCompareRst or an error that stops the
+        /// loop sets it to false, so a single failed comparison makes the run "Fail".
         /// </summary>
         static bool ruleRst = true;
 
@@ -73,14 +73,16 @@ namespace GetRuleResult
                     testcasename = ruletype = pageinstance = rowIndex = posttype = "";
 
                     WriteLog(LogFile, "Verify row:" + Testrow);
-                    // Column B selects the row, compared case-insensitively with "Y". Column C
-                    // gives the rule kind and column D gives the name appended to the prefix.
-                    if (string.Compare((wsTestData.get_Range("B" + Testrow.ToString())).Value2.ToString(), "Y", true) == 0)
+                    // Column B selects the row, compared case-insensitively with "Y"; an empty cell
+                    // does not select it. Column C gives the rule kind and column D gives the name
+                    // appended to the prefix.
+                    if (string.Compare((wsTestData.get_Range("B" + Testrow.ToString())).Value2?.ToString(), "Y", true) == 0)
                     {
                         //ID#3567 Support compare this specified row rule result.
                         testcasename = wsTestData.get_Range("D" + Testrow).Value2.ToString();
                         
-                        // A kind other than the four listed leaves findstr null.
+                        // A kind other than the four listed leaves findstr null, and the row is
+                        // marked "Not Found" without a search.
                         if (string.Compare((wsTestData.get_Range("C" + Testrow)).Value2.ToString(), "Val", true) == 0)
                             findstr = "Validation" + testcasename;
                         else if (string.Compare((wsTestData.get_Range("C" + Testrow)).Value2.ToString(), "XVal", true) == 0)
@@ -121,7 +123,7 @@ namespace GetRuleResult
                         rg = wsReference.UsedRange;
                         // xlWhole matches only cells whose entire text equals findstr, so a rule
                         // name that is a prefix of a longer one is not picked up.
-                        foundcell = rg.Find(findstr, Nothing, Nothing, Microsoft.Office.Interop.Excel.XlLookAt.xlWhole, Nothing,
+                        foundcell = findstr == null ? null : rg.Find(findstr, Nothing, Nothing, Microsoft.Office.Interop.Excel.XlLookAt.xlWhole, Nothing,
                                             Microsoft.Office.Interop.Excel.XlSearchDirection.xlNext, Nothing, Nothing, Nothing);
                         // Holds the reference rows already visited. FindNext wraps around to the
                         // first match, so a repeated row is what ends the search.
@@ -150,10 +152,11 @@ namespace GetRuleResult
                                 {
                                     // The row number is the text after "Row:" up to the next ']'.
                                     // For example, "[Row:3][Col:2]msg" becomes "[#3][Col:2]msg",
-                                    // then "3][Col:2]msg", which gives "3".
+                                    // then "3][Col:2]msg", which gives "3". A description with no
+                                    // "Row:" gives "", which fits no row index.
                                     string rowstr = des.Replace("Row:", "#");
                                     //[if Row: or Col: exits in des, get special row field rule result.
-                                    string rowValue = rowstr.Split('#')[1].Substring(0, rowstr.Split('#')[1].IndexOf(']'));
+                                    string rowValue = des.Contains("Row:") ? rowstr.Split('#')[1].Substring(0, rowstr.Split('#')[1].IndexOf(']')) : "";
                                     if (rowValue.Equals(rowIndex))
                                     {
                                         // Column H receives the result, column J the description,
@@ -296,7 +299,7 @@ namespace GetRuleResult
                                         {
                                             string rowstr = des.Replace("Row:", "#");
                                             //[if Row: or Col: exits in des, get special row field rule result.
-                                            string rowValue = rowstr.Split('#')[1].Substring(0, rowstr.Split('#')[1].IndexOf(']'));
+                                            string rowValue = des.Contains("Row:") ? rowstr.Split('#')[1].Substring(0, rowstr.Split('#')[1].IndexOf(']')) : "";
                                             if (rowValue.Equals(rowIndex))
                                             {
                                                 find = false;
@@ -425,7 +428,9 @@ namespace GetRuleResult
             }
             catch (Exception ex)
             {
-
+                // An error ends the rows after it, so it is logged and the run counts as failed.
+                WriteLog(LogFile, "Error:" + ex.Message);
+                ruleRst = false;
             }
             finally
             {

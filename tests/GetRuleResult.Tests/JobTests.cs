@@ -100,13 +100,17 @@ namespace GetRuleResult.Tests
 
             Run(Export, "Y", new object[] { "a", "Y", "Val", "R1", "", "", "Pass" });
             Assert.Equal("Pass", LastSummary());
-            Assert.Equal(2, File.ReadAllLines(dir + "rule_compareRst.txt").Length);
+
+            // A selected row with no rule name stops the run, which then counts as failed.
+            Run(Export, "N", new object[] { "a", "Y", "Val", "R1" }, new object[] { "b", "Y", "Val" });
+            Assert.Equal("Fail", LastSummary());
+            Assert.Equal(3, File.ReadAllLines(dir + "rule_compareRst.txt").Length);
         }
 
         [Fact]
         public void Log_RecordsTheRun()
         {
-            Run(Export, "Y", new object[] { "a", "Y", "Val", "R1" });
+            Run(Export, "Y", new object[] { "a", "Y", "Val", "R1" }, new object[] { "b", "Y", "Val" });
 
             string log = File.ReadAllText(dir + "rule_" + DateTime.Now.ToString("yyyy-MM-dd") + ".log");
             Assert.Contains("---------------Start----------------", log);
@@ -114,6 +118,8 @@ namespace GetRuleResult.Tests
             Assert.Contains("TestData file is:" + dir + "testdata.xlsx", log);
             Assert.Contains("Verify row:2", log);
             Assert.Contains("ValidationR1 validation  result is:Pass", log);
+            Assert.Contains("Verify row:3", log);
+            Assert.Contains("Error:", log);
             Assert.Contains("---------------End----------------", log);
             Assert.Contains(DateTimeOffset.Now.ToString("zzz").Replace(":", "") + "\t", log);
         }
@@ -131,15 +137,17 @@ namespace GetRuleResult.Tests
                     new object[] { 5, "ValidationR2", "", "", "Fail", "", "[PageInstance:2][Row:2]z" },
                     new object[] { 6, "ValidationR3", "", "", "Fail", "", "plain" },
                     new object[] { 7, "ValidationR3", "", "", "Pass", "", "[PageInstance:2]ok" },
+                    new object[] { 8, "ValidationR3", "", "", "Pass", "", "[Row:4]r" },
                 }, "Y",
                 new object[] { "no fit", "Y", "Val", "R1", "", 3 },
-                new object[] { "not selected", "N", "Val", "R1" },
+                new object[] { "not selected", null, "Val", "R1" },
                 new object[] { "first fits", "Y", "Val", "R1", "", 1, "Pass" },
                 new object[] { "first fit wins", "Y", "Val", "R2", "", 2, "Pass" },
-                new object[] { "instance past plain", "Y", "Val", "R3", 2, "", "Pass" });
+                new object[] { "instance past plain", "Y", "Val", "R3", 2, "", "Pass" },
+                new object[] { "row past untagged", "Y", "Val", "R3", "", 4, "Pass" });
 
-            Assert.Equal(new[] { "Not Found", "", "Pass", "Pass", "Pass" }, Enumerable.Range(2, 5).Select(r => data.Cell("H" + r).GetString()));
-            Assert.Equal(new[] { "", "", "Pass", "Pass", "Pass" }, Enumerable.Range(2, 5).Select(r => data.Cell("M" + r).GetString()));
+            Assert.Equal(new[] { "Not Found", "", "Pass", "Pass", "Pass", "Pass" }, Enumerable.Range(2, 6).Select(r => data.Cell("H" + r).GetString()));
+            Assert.Equal(new[] { "", "", "Pass", "Pass", "Pass", "Pass" }, Enumerable.Range(2, 6).Select(r => data.Cell("M" + r).GetString()));
             Assert.Equal("Pass", LastSummary());
         }
     }
