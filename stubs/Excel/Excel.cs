@@ -179,8 +179,6 @@ namespace Microsoft.Office.Interop.Excel
 
         private Range Search(IXLAddress after)
         {
-            if (owner.lastFind == null)
-                return null;
             string what = owner.lastFind.ToString();
             IXLCell[] hits = range.CellsUsed()
                 .Where(c => string.Equals(c.GetString(), what, StringComparison.OrdinalIgnoreCase))
