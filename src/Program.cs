@@ -54,7 +54,7 @@ namespace GetRuleResult
                                          Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing);
             Worksheet wsReference = (Worksheet)wbReference.Worksheets[1];
 
-            Range rg, foundcell, nextfoundcell;
+            Range foundcell, nextfoundcell;
             bool find = false;
 
             WriteLog(LogFile, "---------------Start----------------");
@@ -120,10 +120,9 @@ namespace GetRuleResult
                         catch (Exception ex)
                         { }
 
-                        rg = wsReference.UsedRange;
                         // xlWhole matches only cells whose entire text equals findstr, so a rule
                         // name that is a prefix of a longer one is not picked up.
-                        foundcell = findstr == null ? null : rg.Find(findstr, Nothing, Nothing, Microsoft.Office.Interop.Excel.XlLookAt.xlWhole, Nothing,
+                        foundcell = findstr == null ? null : wsReference.UsedRange.Find(findstr, Nothing, Nothing, Microsoft.Office.Interop.Excel.XlLookAt.xlWhole, Nothing,
                                             Microsoft.Office.Interop.Excel.XlSearchDirection.xlNext, Nothing, Nothing, Nothing);
                         // Holds the reference rows already visited. FindNext wraps around to the
                         // first match, so a repeated row is what ends the search.
@@ -134,7 +133,6 @@ namespace GetRuleResult
                             // becomes "E$12" after Substring(1), and splitting on '$' gives "12".
                             string foundRow = foundcell.get_Address(Nothing, Nothing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Nothing, Nothing).Substring(1).Split('$')[1];
                             foundcellList.Add(foundRow);
-                            Range tmp;
                             String result, des;
 
                             // An empty page instance, "0" or "All Instance" means any instance, so
@@ -143,10 +141,8 @@ namespace GetRuleResult
                             {
                                 // In the reference sheet, column E holds the result and column G
                                 // holds the description.
-                                tmp = wsReference.get_Range("E" + foundRow);
-                                result = (String)tmp.Value2;
-                                tmp = wsReference.get_Range("G" + foundRow);
-                                des = (String)tmp.Value2;
+                                result = (String)wsReference.get_Range("E" + foundRow).Value2;
+                                des = (String)wsReference.get_Range("G" + foundRow).Value2;
 
                                 if (rowIndex.Length > 0)
                                 {
@@ -202,8 +198,7 @@ namespace GetRuleResult
                             }
                             else
                             {
-                                tmp = wsReference.get_Range("G" + foundRow);
-                                des = (String)tmp.Value2;
+                                des = (String)wsReference.get_Range("G" + foundRow).Value2;
                                 // When a specific instance is wanted, only descriptions starting
                                 // with a page prefix are considered here. If this match has none,
                                 // the following matches are searched.
@@ -223,8 +218,7 @@ namespace GetRuleResult
                                             string rowValue = rowstr.Split(']')[0].Replace("[Row:", "");
                                             if (rowValue.Equals(rowIndex))
                                             {
-                                                tmp = wsReference.get_Range("E" + foundRow);
-                                                result = (String)tmp.Value2;
+                                                result = (String)wsReference.get_Range("E" + foundRow).Value2;
                                                 wsTestData.get_Range("H" + Testrow).Value2 = result;
                                                 WriteLog(LogFile, findstr + " validation  result is:" + result);
                                                 if (posttype != "") //p1 rule
@@ -245,8 +239,7 @@ namespace GetRuleResult
                                         }
                                         else
                                         {
-                                            tmp = wsReference.get_Range("E" + foundRow);
-                                            result = (String)tmp.Value2;
+                                            result = (String)wsReference.get_Range("E" + foundRow).Value2;
                                             wsTestData.get_Range("H" + Testrow).Value2 = result;
                                             WriteLog(LogFile, findstr + " validation  result is:" + result);
                                             if (posttype != "") //p1 rule
@@ -281,8 +274,7 @@ namespace GetRuleResult
                             while (find && nextfoundcell != null)
                             {
                                 string nextfoundRow = nextfoundcell.get_Address(Nothing, Nothing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Nothing, Nothing).Substring(1).Split('$')[1];
-                                tmp = wsReference.get_Range("G" + nextfoundRow);
-                                des = (String)tmp.Value2;
+                                des = (String)wsReference.get_Range("G" + nextfoundRow).Value2;
 
                                 // A row that was already visited means FindNext has wrapped
                                 // around, so the search stops.
@@ -292,8 +284,7 @@ namespace GetRuleResult
 
                                     if (pageinstance.Equals("") || pageinstance.Equals("0") || pageinstance.Equals("All Instance"))
                                     {
-                                        Range tmpResult = wsReference.get_Range("E" + nextfoundRow);
-                                        String text = (String)tmpResult.Value2;
+                                        String text = (String)wsReference.get_Range("E" + nextfoundRow).Value2;
 
                                         if (rowIndex.Length > 0)
                                         {
@@ -356,8 +347,7 @@ namespace GetRuleResult
                                                     string rowValue = rowstr.Split(']')[0].Replace("[Row:", "");
                                                     if (rowValue.Equals(rowIndex))
                                                     {
-                                                        Range tmpResult = wsReference.get_Range("E" + nextfoundRow);
-                                                        String text = (String)tmpResult.Value2;
+                                                        String text = (String)wsReference.get_Range("E" + nextfoundRow).Value2;
                                                         find = false;
                                                         wsTestData.get_Range("H" + Testrow).Value2 = text;
                                                         WriteLog(LogFile, findstr + " validation  result is:" + text);
@@ -379,8 +369,7 @@ namespace GetRuleResult
                                                 }
                                                 else
                                                 {
-                                                    Range tmpResult = wsReference.get_Range("E" + nextfoundRow);
-                                                    String text = (String)tmpResult.Value2;
+                                                    String text = (String)wsReference.get_Range("E" + nextfoundRow).Value2;
                                                     find = false;
                                                     wsTestData.get_Range("H" + Testrow).Value2 = text;
                                                     WriteLog(LogFile, findstr + " validation  result is:" + text);
