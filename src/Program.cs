@@ -43,14 +43,14 @@ namespace GetRuleResult
             // Type.Missing fills the optional COM parameters so Excel uses its own defaults.
             object Nothing = Type.Missing;
             Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.Application();
-            Workbook wbTestData = excel.Workbooks.Open(testDataFileName.ToString(), Nothing, Nothing, Nothing, Nothing, Nothing,
+            Workbook wbTestData = excel.Workbooks.Open(testDataFileName, Nothing, Nothing, Nothing, Nothing, Nothing,
                                          Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing);
             Worksheet wsTestData = (Worksheet)wbTestData.Worksheets[1];
 
             // Row 1 is a header, and the loop runs through this count. The count only equals the
             // last row number when the used range starts at row 1.
             int Testtotalrows = wsTestData.UsedRange.Rows.Count;
-            Workbook wbReference = excel.Workbooks.Open(exportFileName.ToString(), Nothing, Nothing, Nothing, Nothing, Nothing,
+            Workbook wbReference = excel.Workbooks.Open(exportFileName, Nothing, Nothing, Nothing, Nothing, Nothing,
                                          Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing);
             Worksheet wsReference = (Worksheet)wbReference.Worksheets[1];
 
