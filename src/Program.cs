@@ -460,8 +460,7 @@ namespace GetRuleResult
                 // The file is created first if absent, then opened for append.
                 if (!File.Exists(LogFile))
                 {
-                    FileStream tFS = File.Create(LogFile);
-                    tFS.Close();
+                    File.Create(LogFile).Close();
                 }
                 FileStream FS = new FileStream(LogFile, FileMode.Append, FileAccess.Write);
                 StreamWriter SW = new StreamWriter(FS, System.Text.Encoding.GetEncoding("UTF-8"));
@@ -489,8 +488,7 @@ namespace GetRuleResult
             {
                 if (!File.Exists(RuleCompareRstFile))
                 {
-                    FileStream tFS = File.Create(RuleCompareRstFile);
-                    tFS.Close();
+                    File.Create(RuleCompareRstFile).Close();
                 }
                 FileStream FS = new FileStream(RuleCompareRstFile, FileMode.Append, FileAccess.Write);
                 StreamWriter SW = new StreamWriter(FS, Encoding.GetEncoding("UTF-8"));
