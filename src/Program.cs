@@ -508,12 +508,12 @@ namespace GetRuleResult
         /// </summary>
         public static void closeExcelProcess()
         {
-            Process[] treads = Process.GetProcesses();
+            Process[] processes = Process.GetProcesses();
 
-            foreach (Process treadItem in treads)
+            foreach (Process process in processes)
             {
-                if (treadItem.ProcessName == "EXCEL")
-                    treadItem.Kill();
+                if (process.ProcessName == "EXCEL")
+                    process.Kill();
             }
         }
 
